@@ -139,6 +139,8 @@ namespace RouterChangeIP
                 tdomain = URL;
                 tpath = "/";
             }
+            int portIndex = tdomain.LastIndexOf(':');
+            if (portIndex > tdomain.LastIndexOf(']')) tdomain = tdomain.Substring(0, portIndex);
             foreach (WinHttpDomain domain in DomainList)
             {
                 if (domain.Domain == "*" || domain.Domain == tdomain || tdomain.EndsWith("." + domain.Domain))
