@@ -105,6 +105,7 @@ namespace WinHttp
         /// <param name="Body">Type.Missing或byte[]正文</param>
         public void Send(object Body)
         {
+            m_ResponseBody = null;
             byte[] data = Body as byte[];
             HttpRequestMessage request = new HttpRequestMessage(new HttpMethod(m_Method), m_Url);
             request.Version = m_EnableHttp1_1 ? HttpVersion.Version11 : HttpVersion.Version10;
