@@ -127,10 +127,9 @@ namespace WinHttp
                 using (HttpResponseMessage response = client.Send(request))
                 {
                     List<KeyValuePair<string, string>> headers = new List<KeyValuePair<string, string>>();
-                    foreach (KeyValuePair<string, HeaderStringValues> header in response.Headers.NonValidated)
-                        foreach (string value in header.Value) headers.Add(new KeyValuePair<string, string>(header.Key, value));
-                    foreach (KeyValuePair<string, HeaderStringValues> header in response.Content.Headers.NonValidated)
-                        foreach (string value in header.Value) headers.Add(new KeyValuePair<string, string>(header.Key, value));
+                    foreach (HttpHeaders source in new HttpHeaders[] { response.Headers, response.Content.Headers })
+                        foreach (KeyValuePair<string, HeaderStringValues> header in source.NonValidated)
+                            foreach (string value in header.Value) headers.Add(new KeyValuePair<string, string>(header.Key, value));
                     MemoryStream body = new MemoryStream();
                     response.Content.ReadAsStream().CopyTo(body);
 
