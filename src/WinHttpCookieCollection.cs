@@ -24,7 +24,8 @@ namespace RouterChangeIP
         /// 通过HTTP返回头部自动添加Cookie（WinHttpRequestClass.GetAllResponseHeaders()方法）
         /// </summary>
         /// <param name="ResponseHeaders">HTTP返回头部</param>
-        public void AddCookieByResponseHeaders(string ResponseHeaders)
+        /// <param name="URL">返回这些头部的网址：未指定Domain的Cookie只属于它的主机（为空时属于任意域名）</param>
+        public void AddCookieByResponseHeaders(string ResponseHeaders, string URL = null)
         {
             string[] headers = ResponseHeaders.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
             Regex regex = new Regex(@"(.*?)=(.*?)(; ?|$)((HttpOnly|Secure)$)?");
@@ -38,7 +39,7 @@ namespace RouterChangeIP
                     string value = header.Substring(12);
                     if (regex.IsMatch(value))
                     {
-                        tname = ""; tvalue = ""; tdomain = "*"; tpath = "/"; texpires = DateTime.MaxValue;
+                        tname = ""; tvalue = ""; tdomain = string.IsNullOrEmpty(URL) ? "*" : new Uri(URL).Host; tpath = "/"; texpires = DateTime.MaxValue;
                         foreach (Match match in regex.Matches(value))
                         {
                             switch (match.Groups[1].Value.ToUpper())
@@ -65,6 +66,7 @@ namespace RouterChangeIP
                                 case "VERSION":
                                     break;
                                 default:
+                                    if (match.Index > 0) break;
                                     tname = match.Groups[1].Value;
                                     tvalue = match.Groups[2].Value;
                                     break;

@@ -166,8 +166,9 @@ namespace RouterChangeIP
                     httpRequest.Send(Type.Missing);
                 else
                     httpRequest.Send(PostData);
-                bodyUrl = httpRequest.Status / 100 == 3 ? httpRequest.GetResponseHeader("Location") : "";
-                if (m_CookieCollection != null) m_CookieCollection.AddCookieByResponseHeaders(httpRequest.GetAllResponseHeaders());
+                if (m_CookieCollection != null) m_CookieCollection.AddCookieByResponseHeaders(httpRequest.GetAllResponseHeaders(), bodyUrl);
+                string location = httpRequest.Status / 100 == 3 ? httpRequest.GetResponseHeader("Location") : "";
+                bodyUrl = string.IsNullOrEmpty(location) ? "" : new Uri(new Uri(bodyUrl), location).AbsoluteUri;
             }
             return httpRequest.ResponseText;
         }
@@ -221,8 +222,9 @@ namespace RouterChangeIP
                     httpRequest.Send(Type.Missing);
                 else
                     httpRequest.Send(PostData);
-                bodyUrl = httpRequest.Status / 100 == 3 ? httpRequest.GetResponseHeader("Location") : "";
-        		if (m_CookieCollection != null) m_CookieCollection.AddCookieByResponseHeaders(httpRequest.GetAllResponseHeaders());
+        		if (m_CookieCollection != null) m_CookieCollection.AddCookieByResponseHeaders(httpRequest.GetAllResponseHeaders(), bodyUrl);
+                string location = httpRequest.Status / 100 == 3 ? httpRequest.GetResponseHeader("Location") : "";
+                bodyUrl = string.IsNullOrEmpty(location) ? "" : new Uri(new Uri(bodyUrl), location).AbsoluteUri;
             }
             return (byte[])httpRequest.ResponseBody;
         }
@@ -298,7 +300,7 @@ namespace RouterChangeIP
             newRequest.RequestHeaders.Add(HttpRequestHeader.Accept, "text/html, application/xhtml+xml, */*");
             newRequest.RequestHeaders.Add(HttpRequestHeader.AcceptLanguage, "zh-Hans-CN,zh-Hans;q=0.5");
             newRequest.RequestHeaders.Add(HttpRequestHeader.AcceptCharset, "utf-8,GBK;q=0.7,*;q=0.3");
-            newRequest.RequestHeaders.Add(HttpRequestHeader.AcceptEncoding, "deflate");
+            newRequest.RequestHeaders.Add(HttpRequestHeader.AcceptEncoding, "identity");
             newRequest.RequestHeaders.Add(HttpRequestHeader.UserAgent, "Mozilla/5.0 (compatible; MSIE 9.0; Windows NT 6.1; Trident/5.0)");
             if (newMethod == "POST")
                 newRequest.RequestHeaders.Add(HttpRequestHeader.ContentType, "application/x-www-form-urlencoded");
@@ -324,7 +326,7 @@ namespace RouterChangeIP
             if (tURL == null) throw new Exception("未设置正确的网络地址");
  
             WinHttp.WinHttpRequestClass httpRequest = new WinHttp.WinHttpRequestClass();
-            httpRequest.SetTimeouts(20, 100, 200, 300);
+            httpRequest.SetTimeouts(2000, 10000, 20000, 30000);
             if (Option != null) foreach (WinHttpRequestOptionConfig item in Option) httpRequest.set_Option(item.Option, item.Value);
             httpRequest.set_Option(WinHttp.WinHttpRequestOption.WinHttpRequestOption_EnableHttp1_1, true);
             httpRequest.set_Option(WinHttp.WinHttpRequestOption.WinHttpRequestOption_EnableRedirects, false);
@@ -350,8 +352,9 @@ namespace RouterChangeIP
                     Response.Headers = httpRequest.GetAllResponseHeaders();
                     Response.Body = (byte[])httpRequest.ResponseBody;
  
-                    bodyUrl = httpRequest.Status / 100 == 3 ? httpRequest.GetResponseHeader("Location") : "";
-                    if (Cookies != null) Cookies.AddCookieByResponseHeaders(httpRequest.GetAllResponseHeaders());
+                    if (Cookies != null) Cookies.AddCookieByResponseHeaders(httpRequest.GetAllResponseHeaders(), bodyUrl);
+                    string location = httpRequest.Status / 100 == 3 ? httpRequest.GetResponseHeader("Location") : "";
+                    bodyUrl = string.IsNullOrEmpty(location) ? "" : new Uri(new Uri(bodyUrl), location).AbsoluteUri;
                 }
                 catch
                 {
@@ -383,7 +386,7 @@ namespace RouterChangeIP
             if (tURL == null) throw new Exception("未设置正确的网络地址");
  
             WinHttp.WinHttpRequestClass httpRequest = new WinHttp.WinHttpRequestClass();
-            httpRequest.SetTimeouts(20, 100, 200, 300);
+            httpRequest.SetTimeouts(2000, 10000, 20000, 30000);
             if (Option != null) foreach (WinHttpRequestOptionConfig item in Option) httpRequest.set_Option(item.Option, item.Value);
             httpRequest.set_Option(WinHttp.WinHttpRequestOption.WinHttpRequestOption_EnableHttp1_1, true);
             httpRequest.set_Option(WinHttp.WinHttpRequestOption.WinHttpRequestOption_EnableRedirects, false);
@@ -414,8 +417,9 @@ namespace RouterChangeIP
                     Response.Headers = httpRequest.GetAllResponseHeaders();
                     Response.Body = (byte[])httpRequest.ResponseBody;
  
-                    bodyUrl = httpRequest.Status / 100 == 3 ? httpRequest.GetResponseHeader("Location") : "";
-                    if (Cookies != null) Cookies.AddCookieByResponseHeaders(httpRequest.GetAllResponseHeaders());
+                    if (Cookies != null) Cookies.AddCookieByResponseHeaders(httpRequest.GetAllResponseHeaders(), bodyUrl);
+                    string location = httpRequest.Status / 100 == 3 ? httpRequest.GetResponseHeader("Location") : "";
+                    bodyUrl = string.IsNullOrEmpty(location) ? "" : new Uri(new Uri(bodyUrl), location).AbsoluteUri;
                 }
                 catch
                 {

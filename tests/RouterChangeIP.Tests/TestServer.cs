@@ -3,7 +3,6 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
-using System.Threading;
 using System.Threading.Tasks;
 
 namespace RouterChangeIP.Tests
@@ -23,8 +22,6 @@ namespace RouterChangeIP.Tests
 
         public TestServer(Action<HttpListenerRequest, string, HttpListenerResponse> Handler)
         {
-            // 被测调用是同步阻塞的：预留足够的线程池线程，免得服务器等待线程池扩容而超过Get/Post的短超时
-            ThreadPool.SetMinThreads(16, 16);
             m_Handler = Handler;
             BaseUrl = "http://127.0.0.1:" + FreePort() + "/";
             m_Listener.Prefixes.Add(BaseUrl);

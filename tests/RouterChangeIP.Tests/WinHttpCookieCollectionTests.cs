@@ -9,7 +9,7 @@ namespace RouterChangeIP.Tests
         {
             WinHttpCookieCollection jar = new WinHttpCookieCollection();
             jar.AddCookieByResponseHeaders("HTTP/1.1 200 OK\r\n"
-                + "Set-Cookie: sid=abc; Domain=.example.com; Path=/admin; HttpOnly\r\n"
+                + "Set-Cookie: sid=abc; SameSite=Lax; Domain=.example.com; Path=/admin; HttpOnly\r\n"
                 + "Set-Cookie: old=1; Expires=Thu, 01 Jan 1970 00:00:00 GMT\r\n"
                 + "Set-Cookie: gone=2; Max-Age=0\r\n"
                 + "Set-Cookie: lang=zh; Max-Age=3600\r\n"

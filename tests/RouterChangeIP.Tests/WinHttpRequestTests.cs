@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
+using System.IO;
+using System.IO.Compression;
 using System.Net;
 using System.Text;
 using System.Threading;
@@ -22,13 +24,21 @@ namespace RouterChangeIP.Tests
                 {
                     loginBody = Body;
                     Response.StatusCode = 302;
-                    Response.RedirectLocation = "http://" + Request.Url.Authority + "/home";
+                    Response.RedirectLocation = "/home";
                     Response.AppendHeader("Set-Cookie", "sid=new; Path=/");
                 }
                 else
                 {
                     Response.ContentType = "text/html; charset=gbk";
-                    TestServer.Write(Response, new byte[] { 0xBB, 0xB6, 0xD3, 0xAD });
+                    byte[] page = new byte[] { 0xBB, 0xB6, 0xD3, 0xAD };
+                    if ((Request.Headers["Accept-Encoding"] ?? "").Contains("deflate"))
+                    {
+                        MemoryStream packed = new MemoryStream();
+                        using (DeflateStream deflate = new DeflateStream(packed, CompressionMode.Compress)) deflate.Write(page, 0, page.Length);
+                        page = packed.ToArray();
+                        Response.AddHeader("Content-Encoding", "deflate");
+                    }
+                    TestServer.Write(Response, page);
                 }
             }))
             {
@@ -91,7 +101,7 @@ namespace RouterChangeIP.Tests
                 if (Request.Url.AbsolutePath == "/start")
                 {
                     Response.StatusCode = 302;
-                    Response.RedirectLocation = "http://" + Request.Url.Authority + "/end";
+                    Response.RedirectLocation = "end";
                     Response.AppendHeader("Set-Cookie", "k=v; Path=/");
                     return;
                 }
@@ -119,6 +129,7 @@ namespace RouterChangeIP.Tests
                 Assert.Equal("k=v", seen["Cookie"]);
                 Assert.Equal("1", seen["X-Extra"]);
                 Assert.Equal("k=v", jar.GetCookies(server.BaseUrl));
+                Assert.Equal("", jar.GetCookies("http://other.example/"));
                 Assert.Equal(200, logged.Status);
                 Assert.Same(response.Body, logged.Body);
             }
@@ -141,22 +152,22 @@ namespace RouterChangeIP.Tests
         }
 
         [Fact]
-        public void NoAnswerInTimeOrClosedPort_GiveTimerout_AndMalformedUrlThrows()
+        public void SlowAnswerArrives_ClosedPortGivesTimerout_AndMalformedUrlThrows()
         {
             using (TestServer server = new TestServer(delegate(HttpListenerRequest Request, string Body, HttpListenerResponse Response)
             {
-                Thread.Sleep(3000);
+                Thread.Sleep(1000);
+                TestServer.Write(Response, Encoding.UTF8.GetBytes("ok"));
             }))
             {
-                WinHttpResponseConfig response = WinHttpRequest.Get(server.BaseUrl, null, null, null);
-                Assert.Equal(-1, response.Status);
-                Assert.Equal("Timerout", response.StatusText);
-                Assert.Null(response.Body);
+                Assert.Equal(200, WinHttpRequest.Get(server.BaseUrl, null, null, null).Status);
+                Assert.Equal(200, WinHttpRequest.Post(server.BaseUrl, null, null, null, null).Status);
             }
 
             WinHttpResponseConfig refused = WinHttpRequest.Post("http://127.0.0.1:" + TestServer.FreePort() + "/", null, null, null, null);
             Assert.Equal(-1, refused.Status);
             Assert.Equal("Timerout", refused.StatusText);
+            Assert.Null(refused.Body);
 
             Assert.Throws<Exception>(delegate { WinHttpRequest.Get("not a url", null, null, null); });
         }
