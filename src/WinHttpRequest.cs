@@ -159,7 +159,7 @@ namespace RouterChangeIP
                 foreach (string itemKey in m_RequestHeaders.AllKeys)
                 {
                     string itemVal = m_RequestHeaders[itemKey];
-                    if (!string.IsNullOrEmpty(itemVal) && !string.IsNullOrEmpty(itemVal))
+                    if (!string.IsNullOrEmpty(itemVal))
                         httpRequest.SetRequestHeader(itemKey, itemVal);
                 }
                 if (PostData == null || PostData.Length < 1)
@@ -214,7 +214,7 @@ namespace RouterChangeIP
                 foreach (string itemKey in m_RequestHeaders.AllKeys)
                 {
                     string itemVal = m_RequestHeaders[itemKey];
-                    if (!string.IsNullOrEmpty(itemVal) && !string.IsNullOrEmpty(itemVal))
+                    if (!string.IsNullOrEmpty(itemVal))
                         httpRequest.SetRequestHeader(itemKey, itemVal);
                 }
  
@@ -222,7 +222,7 @@ namespace RouterChangeIP
                     httpRequest.Send(Type.Missing);
                 else
                     httpRequest.Send(PostData);
-        		if (m_CookieCollection != null) m_CookieCollection.AddCookieByResponseHeaders(httpRequest.GetAllResponseHeaders(), bodyUrl);
+                if (m_CookieCollection != null) m_CookieCollection.AddCookieByResponseHeaders(httpRequest.GetAllResponseHeaders(), bodyUrl);
                 string location = httpRequest.Status / 100 == 3 ? httpRequest.GetResponseHeader("Location") : "";
                 bodyUrl = string.IsNullOrEmpty(location) ? "" : new Uri(new Uri(bodyUrl), location).AbsoluteUri;
             }
