@@ -146,14 +146,14 @@ namespace RouterChangeIP
             WinHttp.WinHttpRequestClass httpRequest = new WinHttp.WinHttpRequestClass();
             httpRequest.set_Option(WinHttp.WinHttpRequestOption.WinHttpRequestOption_EnableRedirects, false);
             httpRequest.set_Option(WinHttp.WinHttpRequestOption.WinHttpRequestOption_EnableHttp1_1, true);
-            string bodyUrl = m_RequestUri.AbsoluteUri;
-            while (!string.IsNullOrEmpty(bodyUrl))
+            string requestUrl = m_RequestUri.AbsoluteUri;
+            while (!string.IsNullOrEmpty(requestUrl))
             {
-                httpRequest.Open(m_Method, bodyUrl, Type.Missing);
+                httpRequest.Open(m_Method, requestUrl, Type.Missing);
                 if (m_Referer != null) httpRequest.SetRequestHeader("Referer", m_Referer.AbsoluteUri);
                 if (m_CookieCollection != null)
                 {
-                    string cookie = m_CookieCollection.GetCookies(bodyUrl);
+                    string cookie = m_CookieCollection.GetCookies(requestUrl);
                     if (!string.IsNullOrEmpty(cookie)) httpRequest.SetRequestHeader("Cookie", cookie);
                 }
                 foreach (string itemKey in m_RequestHeaders.AllKeys)
@@ -166,9 +166,9 @@ namespace RouterChangeIP
                     httpRequest.Send(Type.Missing);
                 else
                     httpRequest.Send(PostData);
-                if (m_CookieCollection != null) m_CookieCollection.AddCookieByResponseHeaders(httpRequest.GetAllResponseHeaders(), bodyUrl);
+                if (m_CookieCollection != null) m_CookieCollection.AddCookieByResponseHeaders(httpRequest.GetAllResponseHeaders(), requestUrl);
                 string location = httpRequest.Status / 100 == 3 ? httpRequest.GetResponseHeader("Location") : "";
-                bodyUrl = string.IsNullOrEmpty(location) ? "" : new Uri(new Uri(bodyUrl), location).AbsoluteUri;
+                requestUrl = string.IsNullOrEmpty(location) ? "" : new Uri(new Uri(requestUrl), location).AbsoluteUri;
             }
             return httpRequest.ResponseText;
         }
@@ -201,14 +201,14 @@ namespace RouterChangeIP
             WinHttp.WinHttpRequestClass httpRequest = new WinHttp.WinHttpRequestClass();
             httpRequest.set_Option(WinHttp.WinHttpRequestOption.WinHttpRequestOption_EnableRedirects, false);
             httpRequest.set_Option(WinHttp.WinHttpRequestOption.WinHttpRequestOption_EnableHttp1_1, true);
-            string bodyUrl = m_RequestUri.AbsoluteUri;
-            while (!string.IsNullOrEmpty(bodyUrl))
+            string requestUrl = m_RequestUri.AbsoluteUri;
+            while (!string.IsNullOrEmpty(requestUrl))
             {
-                httpRequest.Open(m_Method, bodyUrl, Type.Missing);
+                httpRequest.Open(m_Method, requestUrl, Type.Missing);
                 if (m_Referer != null) httpRequest.SetRequestHeader("Referer", m_Referer.AbsoluteUri);
                 if (m_CookieCollection != null)
                 {
-                    string cookie = m_CookieCollection.GetCookies(bodyUrl);
+                    string cookie = m_CookieCollection.GetCookies(requestUrl);
                     if (!string.IsNullOrEmpty(cookie)) httpRequest.SetRequestHeader("Cookie", cookie);
                 }
                 foreach (string itemKey in m_RequestHeaders.AllKeys)
@@ -222,9 +222,9 @@ namespace RouterChangeIP
                     httpRequest.Send(Type.Missing);
                 else
                     httpRequest.Send(PostData);
-                if (m_CookieCollection != null) m_CookieCollection.AddCookieByResponseHeaders(httpRequest.GetAllResponseHeaders(), bodyUrl);
+                if (m_CookieCollection != null) m_CookieCollection.AddCookieByResponseHeaders(httpRequest.GetAllResponseHeaders(), requestUrl);
                 string location = httpRequest.Status / 100 == 3 ? httpRequest.GetResponseHeader("Location") : "";
-                bodyUrl = string.IsNullOrEmpty(location) ? "" : new Uri(new Uri(bodyUrl), location).AbsoluteUri;
+                requestUrl = string.IsNullOrEmpty(location) ? "" : new Uri(new Uri(requestUrl), location).AbsoluteUri;
             }
             return (byte[])httpRequest.ResponseBody;
         }
@@ -331,13 +331,13 @@ namespace RouterChangeIP
             httpRequest.set_Option(WinHttp.WinHttpRequestOption.WinHttpRequestOption_EnableHttp1_1, true);
             httpRequest.set_Option(WinHttp.WinHttpRequestOption.WinHttpRequestOption_EnableRedirects, false);
             WinHttpResponseConfig Response = new WinHttpResponseConfig();
-            string bodyUrl = tURL.AbsoluteUri;
-            while (!string.IsNullOrEmpty(bodyUrl))
+            string requestUrl = tURL.AbsoluteUri;
+            while (!string.IsNullOrEmpty(requestUrl))
             {
-                httpRequest.Open("GET", bodyUrl, Type.Missing);
+                httpRequest.Open("GET", requestUrl, Type.Missing);
                 if (Cookies != null)
                 {
-                    string cookie = Cookies.GetCookies(bodyUrl);
+                    string cookie = Cookies.GetCookies(requestUrl);
                     if (!string.IsNullOrEmpty(cookie)) httpRequest.SetRequestHeader("Cookie", cookie);
                 }
                 if (Header != null) foreach (WinHttpRequestHeaderConfig item in Header) httpRequest.SetRequestHeader(item.Header, item.Value);
@@ -352,9 +352,9 @@ namespace RouterChangeIP
                     Response.Headers = httpRequest.GetAllResponseHeaders();
                     Response.Body = (byte[])httpRequest.ResponseBody;
  
-                    if (Cookies != null) Cookies.AddCookieByResponseHeaders(httpRequest.GetAllResponseHeaders(), bodyUrl);
+                    if (Cookies != null) Cookies.AddCookieByResponseHeaders(httpRequest.GetAllResponseHeaders(), requestUrl);
                     string location = httpRequest.Status / 100 == 3 ? httpRequest.GetResponseHeader("Location") : "";
-                    bodyUrl = string.IsNullOrEmpty(location) ? "" : new Uri(new Uri(bodyUrl), location).AbsoluteUri;
+                    requestUrl = string.IsNullOrEmpty(location) ? "" : new Uri(new Uri(requestUrl), location).AbsoluteUri;
                 }
                 catch
                 {
@@ -362,7 +362,7 @@ namespace RouterChangeIP
                     Response.StatusText = "Timerout";
                     Response.Headers = null;
                     Response.Body = null;
-                    bodyUrl = "";
+                    requestUrl = "";
                 }
  
             }
@@ -391,14 +391,14 @@ namespace RouterChangeIP
             httpRequest.set_Option(WinHttp.WinHttpRequestOption.WinHttpRequestOption_EnableHttp1_1, true);
             httpRequest.set_Option(WinHttp.WinHttpRequestOption.WinHttpRequestOption_EnableRedirects, false);
             WinHttpResponseConfig Response = new WinHttpResponseConfig();
-            string bodyUrl = tURL.AbsoluteUri;
-            while (!string.IsNullOrEmpty(bodyUrl))
+            string requestUrl = tURL.AbsoluteUri;
+            while (!string.IsNullOrEmpty(requestUrl))
             {
-                httpRequest.Open("POST", bodyUrl, Type.Missing);
+                httpRequest.Open("POST", requestUrl, Type.Missing);
                 httpRequest.SetRequestHeader("Content-Type", "application/x-www-form-urlencoded");
                 if (Cookies != null)
                 {
-                    string cookie = Cookies.GetCookies(bodyUrl);
+                    string cookie = Cookies.GetCookies(requestUrl);
                     if (!string.IsNullOrEmpty(cookie)) httpRequest.SetRequestHeader("Cookie", cookie);
                 }
                 if (Header != null) foreach (WinHttpRequestHeaderConfig item in Header) httpRequest.SetRequestHeader(item.Header, item.Value);
@@ -417,9 +417,9 @@ namespace RouterChangeIP
                     Response.Headers = httpRequest.GetAllResponseHeaders();
                     Response.Body = (byte[])httpRequest.ResponseBody;
  
-                    if (Cookies != null) Cookies.AddCookieByResponseHeaders(httpRequest.GetAllResponseHeaders(), bodyUrl);
+                    if (Cookies != null) Cookies.AddCookieByResponseHeaders(httpRequest.GetAllResponseHeaders(), requestUrl);
                     string location = httpRequest.Status / 100 == 3 ? httpRequest.GetResponseHeader("Location") : "";
-                    bodyUrl = string.IsNullOrEmpty(location) ? "" : new Uri(new Uri(bodyUrl), location).AbsoluteUri;
+                    requestUrl = string.IsNullOrEmpty(location) ? "" : new Uri(new Uri(requestUrl), location).AbsoluteUri;
                 }
                 catch
                 {
@@ -427,7 +427,7 @@ namespace RouterChangeIP
                     Response.StatusText = "Timerout";
                     Response.Headers = null;
                     Response.Body = null;
-                    bodyUrl = "";
+                    requestUrl = "";
                 }
             }
             if (OutResponseLog != null) OutResponseLog(Response);
